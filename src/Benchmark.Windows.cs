@@ -70,8 +70,8 @@ namespace GalvaZa
 
         public BenchmarkWindow()
         {
-            InitializeComponent();
-            FeatureWindowRuntime.Attach(this, resizable: true, keepInitialPosition: true, interceptClose: true);
+            BuildLayout();
+            FeatureWindowRuntime.Attach(this, true, true, true);
             Loaded += BenchmarkWindow_Loaded;
             Closed += BenchmarkWindow_Closed;
         }

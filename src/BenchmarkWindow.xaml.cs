@@ -1,6 +1,5 @@
 using System.Net.NetworkInformation;
 using System.Diagnostics;
-using GalvaZa.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;
