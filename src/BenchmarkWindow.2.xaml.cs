@@ -614,9 +614,9 @@ public partial class BenchmarkWindow : Window
                 StartLive(GetLiveUnit(name), title);
 
                 await ShowPhaseDelayAsync("Preparing environment", 250, index + 1);
-                // The warm-up value stays inside the slice. For index 0, end is 8, so endProgress
-                // - 20 is -12, which UpdateProProgress clamps to 0.
-                UpdateProProgress(Math.Min(endProgress - 20, startProgress + 10), "Warm-up: " + title);
+                // The warm-up value stays inside the slice. A slice is about 8 points, so endProgress
+                // - 20 falls below its start, and Max keeps the bar from moving back.
+                UpdateProProgress(Math.Max(startProgress, Math.Min(endProgress - 20, startProgress + 10)), "Warm-up: " + title);
 
                 await ShowPhaseDelayAsync("Warm-up pass", 350, index + 2);
                 UpdateProProgress(Math.Min(endProgress - 8, startProgress + 20), "Measuring: " + title);

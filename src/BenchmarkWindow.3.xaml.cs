@@ -188,8 +188,7 @@ public partial class BenchmarkWindow : Window
         for (int t = 0; t < threads; t++)
         {
             int idx = t;
-            // Each thread publishes its count only once, at the end. Live samples therefore read 0
-            // until the workers finish, and the displayed rate stays low during the run.
+            // Each thread publishes its count after every sweep, so live samples follow the run.
             new Thread(() =>
             {
                 // Every worker blocks here until gate.Set(), so all of them share one start time
@@ -201,10 +200,10 @@ public partial class BenchmarkWindow : Window
                 {
                     for (int i = 2; i < 8_000; i++)
                         if (IsPrime(i)) n++;
+                    // Interlocked write pairs with Interlocked.Read in the sampler, so a 64-bit
+                    // count is never read torn.
+                    Interlocked.Exchange(ref ops[idx], n);
                 }
-                // Interlocked write pairs with Interlocked.Read in the sampler, so a 64-bit count
-                // is never read torn.
-                Interlocked.Exchange(ref ops[idx], n);
                 // The poll loop below ends once all threads have signalled. A worker that threw
                 // would never signal and would stall that loop.
                 done.Signal();
@@ -334,9 +333,8 @@ public partial class BenchmarkWindow : Window
                 for (int i = 0; i < 64; i++)   // 64 x 4 MB = 256 MB
                 {
                     fs.Write(block, 0, blockBytes);
-                    // fileMb × (i + 1) / 4 gives MB written only when fileMb = 256 and there are
-                    // 64 blocks. For example, after block 10 the value is 256 × 10 / 4 = 640 MB.
-                    PushLiveValue(fileMb * (i + 1) / 4.0 / Math.Max(0.001, swWrite.Elapsed.TotalSeconds));
+                    // (i + 1) × 4 MB have been written after block i.
+                    PushLiveValue((i + 1) * 4.0 / Math.Max(0.001, swWrite.Elapsed.TotalSeconds));
                 }
 
                 // Flush(true) forces the data to disk before the write timer stops, so the OS
@@ -495,10 +493,9 @@ public partial class BenchmarkWindow : Window
                 {
                     for (int i = 2; i < 10_000; i++)
                         if (IsPrime(i)) n++;
+                    // Published after every sweep, as in the free test, for the live sampler.
+                    Interlocked.Exchange(ref multiOps[idx], n);
                 }
-                // The same end-of-run publish applies here, so the live sampler reads zeros until
-                // the workers finish.
-                Interlocked.Exchange(ref multiOps[idx], n);
                 done.Signal();
             }) { IsBackground = true, Priority = ThreadPriority.AboveNormal }.Start();
         }

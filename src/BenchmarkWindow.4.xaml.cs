@@ -37,7 +37,7 @@ namespace GalvaZa
                     for (int i = 0; i < size / writeBuf.Length; i++)
                     {
                         fw.Write(writeBuf, 0, writeBuf.Length);
-                        PushLiveValue(ProRamBufferMb * (i + 1) / 4.0 / Math.Max(0.001, ws.Elapsed.TotalSeconds));
+                        PushLiveValue((i + 1) * 4.0 / Math.Max(0.001, ws.Elapsed.TotalSeconds));
                     }
                     // Flush(true) forces the data through the OS cache to the device before the
                     // write stopwatch stops. Without it, the write time would mostly measure
