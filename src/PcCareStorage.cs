@@ -98,7 +98,7 @@ public static class PcCareStorage
 
     public static void AppendHistory(string scopeKey, MaintenanceHistoryEntry entry, int maxEntries = 150)
     {
-        var store = ReadHistoryStore();
+        var store = ReadHistoryStore(forUpdate: true);
         if (!store.Profiles.TryGetValue(scopeKey, out var entries))
         {
             entries = new List<MaintenanceHistoryEntry>();
@@ -160,7 +160,7 @@ public static class PcCareStorage
         // The save time is stamped on the caller's object as well as the stored copy.
         settings.LastSavedUtc = DateTime.UtcNow;
 
-        var store = ReadScheduleStore();
+        var store = ReadScheduleStore(forUpdate: true);
         store.Profiles[scopeKey] = settings;
         WriteJson(SchedulePath, store);
     }
@@ -175,7 +175,11 @@ public static class PcCareStorage
             WriteJson(SchedulePath, store);
     }
 
-    private static MaintenanceHistoryStore ReadHistoryStore()
+    /// <summary>
+    /// A read for an update lets a read or parse failure reach the caller, so the empty fallback
+    /// is never written over a file that holds other profiles.
+    /// </summary>
+    private static MaintenanceHistoryStore ReadHistoryStore(bool forUpdate = false)
     {
         try
         {
@@ -190,13 +194,13 @@ public static class PcCareStorage
             return JsonSerializer.Deserialize<MaintenanceHistoryStore>(json, JsonOptions)
                    ?? new MaintenanceHistoryStore();
         }
-        catch
+        catch when (!forUpdate)
         {
             return new MaintenanceHistoryStore();
         }
     }
 
-    private static ScheduledCleanerStore ReadScheduleStore()
+    private static ScheduledCleanerStore ReadScheduleStore(bool forUpdate = false)
     {
         try
         {
@@ -211,13 +215,17 @@ public static class PcCareStorage
                         ?? new ScheduledCleanerStore();
 
             // Normalised here so every loaded profile, including those from
-            // LoadAllScheduledCleanerEntries, has a non-null list.
-            foreach (var profile in store.Profiles.Values)
-                profile.SelectedTargetKeys ??= new List<string>();
+            // LoadAllScheduledCleanerEntries, has a non-null list. A null profile holds no
+            // settings, so it is dropped like a missing one.
+            foreach (var key in store.Profiles.Keys.ToList())
+            {
+                if (store.Profiles[key] is { } profile) profile.SelectedTargetKeys ??= new List<string>();
+                else store.Profiles.Remove(key);
+            }
 
             return store;
         }
-        catch
+        catch when (!forUpdate)
         {
             return new ScheduledCleanerStore();
         }
@@ -226,7 +234,7 @@ public static class PcCareStorage
     private static void WriteJson<T>(string path, T payload)
     {
         var json = JsonSerializer.Serialize(payload, JsonOptions);
-        // Unlike the readers, write errors are not caught and reach the caller.
+        // Unlike the display reads, write errors are not caught and reach the caller.
         File.WriteAllText(path, json);
     }
 }

@@ -44,16 +44,29 @@ public class PcCareStorageTests : TempProfile
         Assert.Single(PcCareStorage.LoadHistory("b"));
     }
 
-    [Theory]
-    [InlineData("null")]
-    [InlineData("{ not json")]
-    public void UnreadableHistoryFile_ReadsAsEmpty_AndIsReplacedOnTheNextAppend(string content)
+    [Fact]
+    public void NullHistoryFile_ReadsAsEmpty_AndIsReplacedOnTheNextAppend()
     {
-        File.WriteAllText(Path.Combine(PcCareStorage.AppDataDirectory, "pc-care-history.json"), content);
+        File.WriteAllText(Path.Combine(PcCareStorage.AppDataDirectory, "pc-care-history.json"), "null");
 
         Assert.Empty(PcCareStorage.LoadHistory("a"));
         PcCareStorage.AppendHistory("a", At(1));
         Assert.Single(PcCareStorage.LoadHistory("a"));
+    }
+
+    [Fact]
+    public void UnreadableFiles_ReadAsEmpty_ButSavesLeaveThemAsTheyWere()
+    {
+        var historyPath = Path.Combine(PcCareStorage.AppDataDirectory, "pc-care-history.json");
+        File.WriteAllText(historyPath, "{ not json");
+        File.WriteAllText(SchedulePath, "{ not json");
+
+        Assert.Empty(PcCareStorage.LoadHistory("a"));
+        Assert.Empty(PcCareStorage.LoadAllScheduledCleanerEntries());
+        Assert.ThrowsAny<Exception>(() => PcCareStorage.AppendHistory("a", At(1)));
+        Assert.ThrowsAny<Exception>(() => PcCareStorage.SaveScheduledCleanerSettings("a", new ScheduledCleanerSettings()));
+        Assert.Equal("{ not json", File.ReadAllText(historyPath));
+        Assert.Equal("{ not json", File.ReadAllText(SchedulePath));
     }
 
     [Fact]
@@ -76,12 +89,15 @@ public class PcCareStorageTests : TempProfile
     }
 
     [Fact]
-    public void Schedule_WrittenWithNullTargetKeys_LoadsWithAnEmptyList()
+    public void Schedule_WrittenWithNullTargetKeysOrANullProfile_LoadsAndKeepsItsOtherScopes()
     {
-        File.WriteAllText(SchedulePath, """{ "Profiles": { "guest": { "SelectedTargetKeys": null } } }""");
+        File.WriteAllText(SchedulePath, """{ "Profiles": { "guest": { "SelectedTargetKeys": null }, "gone": null } }""");
 
         Assert.Empty(PcCareStorage.LoadScheduledCleanerSettings("guest").SelectedTargetKeys!);
         Assert.Empty(PcCareStorage.LoadAllScheduledCleanerEntries().Single().Settings.SelectedTargetKeys!);
+
+        PcCareStorage.SaveScheduledCleanerSettings("alice", new ScheduledCleanerSettings());
+        Assert.Equal(new[] { "alice", "guest" }, PcCareStorage.LoadAllScheduledCleanerEntries().Select(x => x.ScopeKey));
     }
 
     [Fact]
