@@ -19,6 +19,9 @@ public sealed class CrashCenterService
     private readonly string _recordsPath;
     private readonly string _sessionStatePath;
     private readonly SemaphoreSlim _storageLock = new(1, 1);
+    // Held from the read to the write of every change to the records, so two changes never save
+    // over each other.
+    private readonly SemaphoreSlim _updateLock = new(1, 1);
     private readonly JsonSerializerOptions _jsonOptions = new()
     {
         WriteIndented = true
@@ -65,9 +68,10 @@ public sealed class CrashCenterService
 
     /// <summary>
     /// The storage setup runs before the lock is taken, because SemaphoreSlim isn't reentrant and
-    /// the same setup runs inside every save path.
+    /// the same setup runs inside every save path. A load for an update lets a read or parse
+    /// failure reach the caller, so an empty list is never saved over records it could not read.
     /// </summary>
-    public async Task<List<CrashCenterRecord>> LoadRecordsAsync()
+    public async Task<List<CrashCenterRecord>> LoadRecordsAsync(bool forUpdate = false)
     {
         await EnsureStorageAsync();
 
@@ -81,7 +85,7 @@ public sealed class CrashCenterService
             // Records are always returned newest first, whatever order the file holds them in.
             return records.OrderByDescending(x => x.TimestampUtc).ToList();
         }
-        catch
+        catch when (!forUpdate)
         {
             return new List<CrashCenterRecord>();
         }
@@ -111,29 +115,38 @@ public sealed class CrashCenterService
     }
 
     /// <summary>
-    /// This reads and then writes under two separate lock holds. Two appends running at the same
-    /// time can therefore both read the same list, and the second write replaces the first.
+    /// The read and the write run under the update lock, so two appends running at the same time
+    /// each keep the other's record.
     /// </summary>
     public async Task AppendRecordAsync(CrashCenterRecord record)
     {
-        var records = await LoadRecordsAsync();
-
-        // A record is dropped as a duplicate when its title, summary and source match an existing
-        // record, ignoring case, and the two timestamps are no more than 15 seconds apart. This
-        // stops one fault reported by more than one handler from being logged twice.
-        var duplicate = records.Any(existing =>
-            string.Equals(existing.Title, record.Title, StringComparison.OrdinalIgnoreCase) &&
-            string.Equals(existing.Summary, record.Summary, StringComparison.OrdinalIgnoreCase) &&
-            string.Equals(existing.SourceName, record.SourceName, StringComparison.OrdinalIgnoreCase) &&
-            Math.Abs((existing.TimestampUtc - record.TimestampUtc).TotalSeconds) <= 15);
-
-        if (duplicate)
+        await _updateLock.WaitAsync();
+        try
         {
-            return;
-        }
+            var records = await LoadRecordsAsync(forUpdate: true);
 
-        records.Insert(0, record);
-        await SaveRecordsAsync(records);
+            // A record is dropped as a duplicate when its title, summary and source match an
+            // existing record, ignoring case, and the two timestamps are no more than 15
+            // seconds apart. This stops one fault reported by more than one handler from being
+            // logged twice.
+            var duplicate = records.Any(existing =>
+                string.Equals(existing.Title, record.Title, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(existing.Summary, record.Summary, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(existing.SourceName, record.SourceName, StringComparison.OrdinalIgnoreCase) &&
+                Math.Abs((existing.TimestampUtc - record.TimestampUtc).TotalSeconds) <= 15);
+
+            if (duplicate)
+            {
+                return;
+            }
+
+            records.Insert(0, record);
+            await SaveRecordsAsync(records);
+        }
+        finally
+        {
+            _updateLock.Release();
+        }
     }
 
     public async Task LogUnhandledExceptionAsync(Exception exception, string sourceName, bool isTerminating)
@@ -332,15 +345,17 @@ public sealed class CrashCenterService
             }
 
             // Everything found in one scan is saved with a single write, after the whole read is
-            // done, not once per event.
+            // done, not once per event. It is added to the records as they are now, not to the
+            // list read before the scan, so a record appended meanwhile is kept.
             if (pendingRecords.Count > 0)
             {
-                existingRecords.InsertRange(0, pendingRecords);
-                await SaveRecordsAsync(existingRecords);
+                await InsertRecordsAsync(pendingRecords);
             }
         }
         catch
         {
+            // Nothing was saved, so nothing counts as imported.
+            imported = 0;
         }
 
         return imported;
@@ -423,12 +438,12 @@ public sealed class CrashCenterService
 
             if (pendingRecords.Count > 0)
             {
-                existingRecords.InsertRange(0, pendingRecords);
-                await SaveRecordsAsync(existingRecords);
+                await InsertRecordsAsync(pendingRecords);
             }
         }
         catch
         {
+            imported = 0;
         }
 
         return imported;
@@ -498,6 +513,21 @@ public sealed class CrashCenterService
 
         await File.WriteAllTextAsync(targetFilePath, sb.ToString(), Encoding.UTF8);
         return targetFilePath;
+    }
+
+    private async Task InsertRecordsAsync(List<CrashCenterRecord> added)
+    {
+        await _updateLock.WaitAsync();
+        try
+        {
+            var records = await LoadRecordsAsync(forUpdate: true);
+            records.InsertRange(0, added);
+            await SaveRecordsAsync(records);
+        }
+        finally
+        {
+            _updateLock.Release();
+        }
     }
 
     public async Task DeleteAllRecordsAsync()
