@@ -111,7 +111,7 @@ public partial class BoostDialogWindow : Window
             // This only runs while the XAML DropShadowEffect is in place; any other effect skips
             // the block.
             glow.Color = accentColor;
-            glow.Opacity = normalized == "INFO" ? 0 : 0.6;
+            glow.Opacity = badgeText == "INFO" ? 0 : 0.6;
         }
 
         // Colorize the OK button border + glow to match risk level
@@ -130,7 +130,7 @@ public partial class BoostDialogWindow : Window
             Color = accentColor,
             BlurRadius = 14,
             ShadowDepth = 0,
-            Opacity = normalized == "INFO" ? 0 : 0.22
+            Opacity = badgeText == "INFO" ? 0 : 0.22
         };
     }
 

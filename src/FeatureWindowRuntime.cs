@@ -140,6 +140,9 @@ internal static class FeatureWindowRuntime
             return;
         }
 
+        // The content is taken off the window first: an element can have only one logical
+        // parent, so the scroll viewer could not take it while the window still holds it.
+        window.Content = null;
         var scroll = new ScrollViewer
         {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
@@ -242,7 +245,8 @@ internal static class FeatureWindowRuntime
     }
 
     /// <summary>
-    /// Walks from the clicked element up through its visual parents. Any match along the way blocks
+    /// Walks from the clicked element up through its visual parents, or its logical parent for a
+    /// content element such as a Run, which has no visual parent. Any match along the way blocks
     /// the drag, so clicks inside controls stay with the controls.
     /// </summary>
     private static bool CanStartDrag(DependencyObject? source)
@@ -288,7 +292,7 @@ internal static class FeatureWindowRuntime
                 return false;
             }
 
-            source = VisualTreeHelper.GetParent(source);
+            source = source is Visual ? VisualTreeHelper.GetParent(source) : LogicalTreeHelper.GetParent(source);
         }
 
         return true;

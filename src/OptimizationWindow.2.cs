@@ -156,10 +156,11 @@ public partial class OptimizationWindow : Window
             // branch can return script output. The elevated branch reports just the exit code.
             if (!admin)
             {
-                // Output is drained before WaitForExit so the child never blocks writing into a
-                // full pipe.
+                // Both pipes are drained at once, before WaitForExit, so the child never blocks
+                // writing into a full pipe while the other one is being read.
+                var stderrTask = process.StandardError.ReadToEndAsync();
                 var stdout = process.StandardOutput.ReadToEnd();
-                var stderr = process.StandardError.ReadToEnd();
+                var stderr = stderrTask.Result;
                 process.WaitForExit();
                 TryDel(tempScript);
                 // On failure stderr is preferred, but stdout is used when stderr is blank so the
@@ -213,8 +214,9 @@ public partial class OptimizationWindow : Window
 
             if (!admin)
             {
+                var stderrTask = process.StandardError.ReadToEndAsync();
                 var stdout = process.StandardOutput.ReadToEnd();
-                var stderr = process.StandardError.ReadToEnd();
+                var stderr = stderrTask.Result;
                 process.WaitForExit();
                 return Tuple.Create(process.ExitCode == 0, string.IsNullOrWhiteSpace(stderr) ? stdout : stderr);
             }
