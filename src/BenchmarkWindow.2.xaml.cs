@@ -580,7 +580,7 @@ public partial class BenchmarkWindow : Window
             "NavTimerRes", "NavDpcLatency", "NavGpu", "NavNetwork"
         };
 
-        int total = 0, count = 0;
+        int total = 0, count = 0, failed = 0;
 
         try
         {
@@ -650,7 +650,8 @@ public partial class BenchmarkWindow : Window
                 }
                 catch
                 {
-                    // continue to next test
+                    // Counted for the status line, then on to the next test.
+                    failed++;
                 }
                 finally
                 {
@@ -676,6 +677,9 @@ public partial class BenchmarkWindow : Window
             // Continuous monitoring starts only when at least one test produced a positive score.
             if (count > 0)
                 StartContinuousMonitor();
+            // A test that threw has no result in the report, so the status says so last.
+            if (failed > 0)
+                BenchmarkStatusText.Text = $"{all.Length - failed} of {all.Length} tests done  ·  {failed} failed  {DateTime.Now:HH:mm:ss}";
         }
         finally
         {

@@ -149,6 +149,19 @@ public partial class BenchmarkWindow : Window
         catch { return ""; }
     }
 
+    /// <summary>
+    /// Opens a file that was just written for reading past the OS cache (FILE_FLAG_NO_BUFFERING),
+    /// so the read is timed on the device. The flag needs sector-aligned memory, so reads go into
+    /// the pinned buffer at the returned offset, which lies on a 4096-byte boundary.
+    /// </summary>
+    private static FileStream OpenUncachedRead(string path, int blockBytes, out byte[] buffer, out int offset)
+    {
+        buffer = GC.AllocateArray<byte>(blockBytes + 4096, pinned: true);
+        offset = (int)((4096 - Marshal.UnsafeAddrOfPinnedArrayElement(buffer, 0).ToInt64() % 4096) % 4096);
+        return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 0,
+            FileOptions.SequentialScan | (FileOptions)0x20000000);
+    }
+
     private static bool IsPrime(int n)
     {
         if (n < 2) return false;
@@ -235,10 +248,13 @@ public partial class BenchmarkWindow : Window
         // finishing their last 8,000-number sweep, so the rate is a little inflated.
         double opsPerThread = (double)totalOps / threads / workerSeconds;
         double multiMops  = totalOps / workerSeconds / 1e6;
-        // Per-thread throughput used as the single-thread estimate
-        double singleMops = opsPerThread / 1e6;
-        // singleMops is derived from the same per-thread figure, so this always works out to 100%
-        // when ops are non-zero.
+        // A short single-thread pass after the workers finish is the reference for the scaling
+        // efficiency.
+        var singleSw = Stopwatch.StartNew();
+        long singleOps = 0;
+        while (singleSw.Elapsed.TotalSeconds < 0.5)
+            for (int i = 2; i < 8_000; i++) if (IsPrime(i)) singleOps++;
+        double singleMops = singleOps / singleSw.Elapsed.TotalSeconds / 1e6;
         double efficiency = singleMops > 0 ? multiMops / (singleMops * threads) * 100 : 100;
 
         // 1.5M ops/thread/s maps to 20; 12M maps to 100.
@@ -344,14 +360,13 @@ public partial class BenchmarkWindow : Window
             swWrite.Stop();
 
             var swRead = Stopwatch.StartNew();
-            using (var fs = new FileStream(tmpPath, FileMode.Open, FileAccess.Read,
-                       FileShare.Read, blockBytes, FileOptions.SequentialScan))
+            // The read bypasses the OS cache just filled by the write, which would push read
+            // speed well above the device's own rate.
+            using (var fs = OpenUncachedRead(tmpPath, blockBytes, out var readBuf, out int readOffset))
             {
                 int read;
-                // The read may be served from the OS cache just filled by the write, which can
-                // push read speed well above the device's own rate.
-                while ((read = fs.Read(block, 0, blockBytes)) > 0)
-                    PushLiveValue(256 / Math.Max(0.001, swRead.Elapsed.TotalSeconds));
+                while ((read = fs.Read(readBuf, readOffset, blockBytes)) > 0)
+                    PushLiveValue(fs.Position / 1048576.0 / Math.Max(0.001, swRead.Elapsed.TotalSeconds));
             }
             swRead.Stop();
 
@@ -523,7 +538,7 @@ public partial class BenchmarkWindow : Window
         var singleSw = Stopwatch.StartNew();
         long singleOps = 0;
         // Measured after the threads finish, on an otherwise idle worker, so it gives a real
-        // single-thread reference unlike the free test.
+        // single-thread reference.
         while (singleSw.Elapsed.TotalSeconds < 1.2)
             for (int i = 2; i < 10_000; i++) if (IsPrime(i)) singleOps++;
         singleSw.Stop();
@@ -741,15 +756,15 @@ public partial class BenchmarkWindow : Window
             }
             var sw = Stopwatch.StartNew();
             int idx = 0;
-            // The 500,000 dependent loads are timed together, and the live push inside the loop
-            // adds its own cost to every hop.
+            // The 500,000 dependent loads are timed together. The live value is pushed once the
+            // chase is done, so it adds nothing to the hops.
             for (int i = 0; i < 500_000; i++)
             {
                 idx = order[idx % order.Length];
-                PushLiveValue(Nanos(sw.Elapsed) / Math.Max(1, i + 1));
             }
             sw.Stop();
             ns[s] = Nanos(sw.Elapsed) / 500_000.0;
+            PushLiveValue(ns[s]);
             // Keeps idx observed so the pointer chase cannot be removed as dead code.
             GC.KeepAlive(idx);
         }

@@ -47,11 +47,13 @@ namespace GalvaZa
                 ws.Stop();
 
                 var rs = Stopwatch.StartNew();
-                using (var fr = new FileStream(tmp, FileMode.Open, FileAccess.Read, FileShare.Read, writeBuf.Length, FileOptions.SequentialScan))
+                // Read past the OS cache that the write just filled, so the device is timed.
+                using (var fr = OpenUncachedRead(tmp, writeBuf.Length, out var readBuf, out int readOffset))
                 {
                     int readBytes;
-                    while ((readBytes = fr.Read(writeBuf, 0, writeBuf.Length)) > 0)
-                        PushLiveValue(256.0 / Math.Max(0.001, rs.Elapsed.TotalSeconds));
+                    // The live rate is the MB read so far over the elapsed time.
+                    while ((readBytes = fr.Read(readBuf, readOffset, writeBuf.Length)) > 0)
+                        PushLiveValue(fr.Position / 1048576.0 / Math.Max(0.001, rs.Elapsed.TotalSeconds));
                 }
                 rs.Stop();
 
@@ -332,8 +334,14 @@ namespace GalvaZa
                     gpu = ob["Name"]?.ToString()?.Trim() ?? "Unknown";
                     driver = ob["DriverVersion"]?.ToString() ?? "Unknown";
                     // AdapterRAM is taken only when it arrives as a non-zero uint. Any other type
-                    // leaves vramMb at 0, and VRAM then shows as N/A.
+                    // leaves vramMb at 0 unless the registry below has the size, and VRAM then
+                    // shows as N/A.
                     if (ob["AdapterRAM"] is uint ram && ram > 0) vramMb = (int)(ram / (1024 * 1024));
+                    // AdapterRAM is 32-bit and tops out near 4 GB, so the driver's 64-bit size
+                    // in the adapter's registry key is used when it is there.
+                    string driverKey = GetRegStr(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Enum\" + ob["PNPDeviceID"], "Driver");
+                    if (long.TryParse(GetRegStr(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\Class\" + driverKey, "HardwareInformation.qwMemorySize"), out long qwRam) && qwRam > 0)
+                        vramMb = (int)(qwRam / (1024 * 1024));
                     vram = vramMb > 0 ? vramMb + " MB" : "N/A";
                     // The loop stops after the first adapter, so on systems with several adapters
                     // the one reported depends on WMI ordering.

@@ -541,6 +541,8 @@ public partial class BenchmarkWindow : Window
     private void StopMonitorButton_Click(object sender, RoutedEventArgs e)
     {
         StopContinuousMonitor();
+        StopLive();
+        SetLivePhase("Continuous monitor stopped");
         BenchmarkStatusText.Text = "Continuous monitor stopped";
     }
 
