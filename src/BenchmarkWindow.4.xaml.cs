@@ -99,7 +99,11 @@ namespace GalvaZa
                 new Random(42).NextBytes(buf);
                 long fileSize = 32 * 1024 * 1024;
                 using (var fw = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
+                {
                     for (int i = 0; i < fileSize / 4096; i++) fw.Write(buf, 0, 4096);
+                    // Flushed to the device, so the uncached reads below wait on no pending write.
+                    fw.Flush(true);
+                }
 
                 // This seed differs from the payload seed, but it is still fixed, so the same
                 // offsets are read on every run.
@@ -107,15 +111,16 @@ namespace GalvaZa
                 const int ops = 1000;
                 var times = new double[ops];
                 var sw = Stopwatch.StartNew();
-                using (var fr = new FileStream(tmp, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.RandomAccess))
+                // The reads skip the OS cache that the write just filled, so the device is timed.
+                using (var fr = OpenUncachedRead(tmp, 4096, out var readBuf, out int readOffset))
                     for (int i = 0; i < ops; i++)
                     {
                         // Offsets stay at most fileSize − 4096, so every read has a full 4 KB
-                        // available. Offsets are not aligned to 4 KB boundaries.
-                        long off = (long)(rng.NextDouble() * (fileSize - 4096));
+                        // available. They fall on 4 KB boundaries, as uncached reads need.
+                        long off = (long)(rng.NextDouble() * (fileSize / 4096)) * 4096;
                         var t = Stopwatch.StartNew();
                         fr.Seek(off, SeekOrigin.Begin);
-                        fr.Read(buf, 0, 4096);
+                        fr.Read(readBuf, readOffset, 4096);
                         t.Stop();
                         times[i] = t.Elapsed.TotalMilliseconds;
                         PushLiveValue(i / Math.Max(0.001, sw.Elapsed.TotalSeconds));
