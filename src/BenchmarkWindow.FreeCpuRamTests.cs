@@ -370,8 +370,8 @@ public partial class BenchmarkWindow : Window
             }
             swRead.Stop();
 
-            double writeMbs = 256.0 / swWrite.Elapsed.TotalSeconds;
-            double readMbs  = 256.0 / swRead.Elapsed.TotalSeconds;
+            double writeMbs = fileMb / swWrite.Elapsed.TotalSeconds;
+            double readMbs  = fileMb / swRead.Elapsed.TotalSeconds;
             double avgMbs   = (writeMbs + readMbs) / 2.0;
 
             // The span is 80–5,000 MB/s, so for example an average of 2,540 gives 20 + 0.5 × 80 =
@@ -485,7 +485,7 @@ public partial class BenchmarkWindow : Window
     {
         string cpu = GetCpuName();
         int threads = Environment.ProcessorCount;
-        const double gridSeconds = 3.0;
+        const double workerSeconds = 3.0;
         // Warm the prime table/JIT paths before timing begins
         for (int i = 2; i < 5_000; i++) IsPrime(i);
         GC.Collect(0, GCCollectionMode.Forced, false);
@@ -504,7 +504,7 @@ public partial class BenchmarkWindow : Window
                 gate.Wait();
                 var sw = Stopwatch.StartNew();
                 long n = 0;
-                while (sw.Elapsed.TotalSeconds < gridSeconds)
+                while (sw.Elapsed.TotalSeconds < workerSeconds)
                 {
                     for (int i = 2; i < 10_000; i++)
                         if (IsPrime(i)) n++;
@@ -543,7 +543,7 @@ public partial class BenchmarkWindow : Window
             for (int i = 2; i < 10_000; i++) if (IsPrime(i)) singleOps++;
         singleSw.Stop();
 
-        double multiMops  = grandTotal / gridSeconds / 1e6;
+        double multiMops  = grandTotal / workerSeconds / 1e6;
         double singleMops = singleOps / singleSw.Elapsed.TotalSeconds / 1e6;
         double perThread  = multiMops / Math.Max(1, threads);
         // For example, 40 Mops/s over 8 threads is 5 per thread. Against 6 single-thread Mops/s
@@ -551,7 +551,7 @@ public partial class BenchmarkWindow : Window
         double efficiency = singleMops > 0 ? perThread / singleMops * 100 : 100;
 
         // Score on per-thread ops per second.
-        int score = NormalizeScore((long)(grandTotal / gridSeconds / threads), 1_500_000L, 13_000_000L);
+        int score = NormalizeScore((long)(grandTotal / workerSeconds / threads), 1_500_000L, 13_000_000L);
         string tier = GetTierName(score);
         string advice = score >= 75 ? "Fantastic multi-core! Worker threads for physics, AI and streaming are comfortable."
                       : score >= 50 ? "Decent. Use High Performance power plan and close heavy background tasks."

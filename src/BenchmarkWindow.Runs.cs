@@ -307,11 +307,11 @@ public partial class BenchmarkWindow : Window
         string em = dg > 0 ? "📈" : dg < 0 ? "📉" : "➡";
         BenchmarkNotesText.Text =
             $"{em} Before / After  (previous: {_prevSession.RunAt:HH:mm:ss})\n\n" +
-            $"Global : {_prevSession.GlobalScore} → {_currentSession.GlobalScore} ({gy(dg)})\n" +
-            $"CPU    : {_prevSession.CpuScore} → {_currentSession.CpuScore} ({gy(_currentSession.CpuScore - _prevSession.CpuScore)})\n" +
-            $"RAM    : {_prevSession.RamScore} → {_currentSession.RamScore} ({gy(_currentSession.RamScore - _prevSession.RamScore)})\n" +
-            $"Disk   : {_prevSession.DiskScore} → {_currentSession.DiskScore} ({gy(_currentSession.DiskScore - _prevSession.DiskScore)})\n" +
-            $"System : {_prevSession.RespScore} → {_currentSession.RespScore} ({gy(_currentSession.RespScore - _prevSession.RespScore)})";
+            $"Global : {_prevSession.GlobalScore} → {_currentSession.GlobalScore} ({FormatSignedDelta(dg)})\n" +
+            $"CPU    : {_prevSession.CpuScore} → {_currentSession.CpuScore} ({FormatSignedDelta(_currentSession.CpuScore - _prevSession.CpuScore)})\n" +
+            $"RAM    : {_prevSession.RamScore} → {_currentSession.RamScore} ({FormatSignedDelta(_currentSession.RamScore - _prevSession.RamScore)})\n" +
+            $"Disk   : {_prevSession.DiskScore} → {_currentSession.DiskScore} ({FormatSignedDelta(_currentSession.DiskScore - _prevSession.DiskScore)})\n" +
+            $"System : {_prevSession.RespScore} → {_currentSession.RespScore} ({FormatSignedDelta(_currentSession.RespScore - _prevSession.RespScore)})";
     }
 
     private void ClearResultsButton_Click(object s, RoutedEventArgs e)
@@ -731,13 +731,13 @@ public partial class BenchmarkWindow : Window
         ProAdviceText.Text = r.Advice;
 
         // Three colour bands apply: 75 and above, 50 to 74, and below 50. They match the
-        // thresholds used in ApplyProResult's colour choices.
+        // thresholds used in SetSumVerdictColor's colour choices.
         string bg = r.Score >= 75 ? "#0A1A0F" : r.Score >= 50 ? "#1A1200" : "#1A0808";
-        string ed = r.Score >= 75 ? "#1A3A25" : r.Score >= 50 ? "#3A2400" : "#3A1414";
+        string border = r.Score >= 75 ? "#1A3A25" : r.Score >= 50 ? "#3A2400" : "#3A1414";
         string ac = r.Score >= 75 ? "#00E676" : r.Score >= 50 ? "#FFA726" : "#FF4444";
 
         ProAdviceBorder.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(bg));
-        ProAdviceBorder.BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(ed));
+        ProAdviceBorder.BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(border));
         ProGamingImpactText.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(ac));
     }
 
@@ -745,9 +745,9 @@ public partial class BenchmarkWindow : Window
     {
         // An empty label hides both the label and its value. A present label with a null value
         // shows "--".
-        bool a = !string.IsNullOrWhiteSpace(l);
-        lbl.Text = a ? l : "";
-        val.Text = a ? (v ?? "--") : "";
-        lbl.Visibility = val.Visibility = a ? Visibility.Visible : Visibility.Collapsed;
+        bool hasLabel = !string.IsNullOrWhiteSpace(l);
+        lbl.Text = hasLabel ? l : "";
+        val.Text = hasLabel ? (v ?? "--") : "";
+        lbl.Visibility = val.Visibility = hasLabel ? Visibility.Visible : Visibility.Collapsed;
     }
 }

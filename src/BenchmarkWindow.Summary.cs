@@ -335,7 +335,7 @@ namespace GalvaZa
                     Background      = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#080808")),
                     CornerRadius    = new CornerRadius(8),
                     Padding         = new Thickness(10, 8, 10, 8),
-                    Margin          = new Thickness(i < tests.Count - 1 ? 0 : 0, 0, i < tests.Count - 1 ? 6 : 0, 0)
+                    Margin          = new Thickness(0, 0, i < tests.Count - 1 ? 6 : 0, 0)
                 };
 
                 var col = new StackPanel();

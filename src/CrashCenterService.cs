@@ -290,13 +290,13 @@ public sealed class CrashCenterService
             // be duplicates don't count toward the cap.
             while (imported < maxRecords)
             {
-                using var@record = reader.ReadEvent();
-                if (@record == null)
+                using var eventRecord = reader.ReadEvent();
+                if (eventRecord == null)
                 {
                     break;
                 }
 
-                var created = @record.TimeCreated;
+                var created = eventRecord.TimeCreated;
                 if (created == null)
                 {
                     continue;
@@ -309,10 +309,10 @@ public sealed class CrashCenterService
                     break;
                 }
 
-                var provider = @record.ProviderName ?? string.Empty;
-                var id = @record.Id;
-                var level = GetLevelText(@record);
-                var message = BuildEventMessage(@record);
+                var provider = eventRecord.ProviderName ?? string.Empty;
+                var id = eventRecord.Id;
+                var level = GetLevelText(eventRecord);
+                var message = BuildEventMessage(eventRecord);
 
                 if (!IsImportantApplicationEvent(provider, id, level, message))
                 {

@@ -627,7 +627,7 @@ LIMIT 1;", conn);
             var primary = CurrentPrimaryHex;
             var appliedBg = (!_isFreeModeActive && _hasProAccess) ? "#160F03" : "#06140B";
             var appliedBorder = (!_isFreeModeActive && _hasProAccess) ? "#7A5A12" : "#10321F";
-            var detected = "#FF5959";
+            var skippedFg = "#FF5959";
             var skippedBg = "#140606";
             var skippedBorder = "#7A1F1F";
 
@@ -636,8 +636,8 @@ LIMIT 1;", conn);
             SetTextColor("ResultsAppliedLabel", primary);
 
             SetBorderTheme("ResultsSkippedCard", skippedBg, skippedBorder);
-            SetTextColor("ResultsSkippedCount", detected);
-            SetTextColor("ResultsSkippedLabel", detected);
+            SetTextColor("ResultsSkippedCount", skippedFg);
+            SetTextColor("ResultsSkippedLabel", skippedFg);
         }
         private static bool IsAccentColor(Color color, params string[] hexValues)
         {

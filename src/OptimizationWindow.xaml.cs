@@ -12,13 +12,12 @@ public partial class OptimizationWindow : Window
     void ApplyBottomActionButtonTheme()
     {
         // The flag is true only when Pro access is present and free mode is off. In that case both
-        // bottom buttons get the first colour set, otherwise the second. The name does not reflect
-        // this, so read the expression.
-        bool isFree = !_isFreeModeActive && _hasProAccess;
+        // bottom buttons get the first colour set, otherwise the second.
+        bool isProMode = !_isFreeModeActive && _hasProAccess;
         var preset = BTN("ApplyPresetButton");
-        if (preset != null) { preset.Foreground = B(isFree ? "#FFC857" : "#00E676"); preset.BorderBrush = B(isFree ? "#FFC857" : "#00E676"); preset.Background = B(isFree ? "#1A1204" : "#061108"); }
+        if (preset != null) { preset.Foreground = B(isProMode ? "#FFC857" : "#00E676"); preset.BorderBrush = B(isProMode ? "#FFC857" : "#00E676"); preset.Background = B(isProMode ? "#1A1204" : "#061108"); }
         var opt = BTN("OptimizeSelectedBottomButton");
-        if (opt != null) { opt.Foreground = B(isFree ? "#FFC857" : "#00E676"); opt.BorderBrush = B(isFree ? "#FFC857" : "#00E676"); opt.Background = B(isFree ? "#1A1204" : "#061108"); }
+        if (opt != null) { opt.Foreground = B(isProMode ? "#FFC857" : "#00E676"); opt.BorderBrush = B(isProMode ? "#FFC857" : "#00E676"); opt.Background = B(isProMode ? "#1A1204" : "#061108"); }
     }
 
     /// <summary>

@@ -624,9 +624,9 @@ namespace GalvaZa
             };
             // Each row is highlighted only when its tier matches _currentQuality, so exactly one
             // cell is active per card.
-            foreach (var (lbl, fpsRow2, active) in rows)
+            foreach (var (lbl, fps, active) in rows)
             {
-                Color rc = fpsRow2>=144?Color.FromRgb(0,230,118):fpsRow2>=60?Color.FromRgb(240,180,48):Color.FromRgb(226,75,74);
+                Color rc = fps>=144?Color.FromRgb(0,230,118):fps>=60?Color.FromRgb(240,180,48):Color.FromRgb(226,75,74);
                 var cell = new Border {
                     Background=new SolidColorBrush(active?Color.FromArgb(30,rc.R,rc.G,rc.B):Color.FromRgb(10,10,10)),
                     BorderBrush=new SolidColorBrush(active?Color.FromArgb(120,rc.R,rc.G,rc.B):Color.FromRgb(24,24,24)),
@@ -635,7 +635,7 @@ namespace GalvaZa
                 };
                 var cs = new StackPanel { HorizontalAlignment=HorizontalAlignment.Center };
                 cs.Children.Add(new TextBlock { Text=lbl, FontSize=7.5, FontWeight=FontWeights.Bold, FontFamily=new FontFamily("Segoe UI"), Foreground=new SolidColorBrush(active?Color.FromArgb(200,rc.R,rc.G,rc.B):Color.FromRgb(48,48,48)), HorizontalAlignment=HorizontalAlignment.Center });
-                cs.Children.Add(new TextBlock { Text=fpsRow2>0?fpsRow2.ToString():"N/A", FontSize=10, FontWeight=active?FontWeights.Black:FontWeights.Bold, FontFamily=new FontFamily("Segoe UI"), Foreground=new SolidColorBrush(active?rc:Color.FromRgb(58,58,58)), HorizontalAlignment=HorizontalAlignment.Center });
+                cs.Children.Add(new TextBlock { Text=fps>0?fps.ToString():"N/A", FontSize=10, FontWeight=active?FontWeights.Black:FontWeights.Bold, FontFamily=new FontFamily("Segoe UI"), Foreground=new SolidColorBrush(active?rc:Color.FromRgb(58,58,58)), HorizontalAlignment=HorizontalAlignment.Center });
                 cell.Child = cs;
                 grid.Children.Add(cell);
             }
@@ -647,22 +647,22 @@ namespace GalvaZa
         // ── load estimates ────────────────────────────────────────────────────
         void SimulateLoad(HardwareOption cpu, HardwareOption gpu, int ramGb, int score)
         {
-            // hGpu is derived from the CPU score and is the value shown on the CPU line. Example:
+            // hCpu is the CPU load estimated from the CPU score. Example:
             // CPU 88 gives 82 − 38 × 0.35 = 68.7, which rounds to 69.
-            int hGpu = Clamp((int)Math.Round(82 - (cpu.Score-50)*0.35), 28, 96);
-            int hGc  = Clamp((int)Math.Round(88 - (gpu.Score-50)*0.22), 35, 99);
+            int hCpu = Clamp((int)Math.Round(82 - (cpu.Score-50)*0.35), 28, 96);
+            int hGpu = Clamp((int)Math.Round(88 - (gpu.Score-50)*0.22), 35, 99);
             // More RAM lowers the estimated RAM load. 8 GB gives 78%, and 32 GB gives 78 − 21.6 =
             // 56.4, which rounds to 56.
             int hRam = Clamp((int)Math.Round(78 - (ramGb-8)*0.9), 30, 92);
             // Normal and Chill are fixed offsets below the high-load figures, each with its own
             // clamp range. Chill is computed from Normal, so this line must come first.
-            int nGpu=Clamp(hGpu-20,18,82), nGc=Clamp(hGc-22,22,82), nRam=Clamp(hRam-18,18,78);
-            int cGpu=Clamp(nGpu-18,10,62), cGc=Clamp(nGc-20,14,62), cRam=Clamp(nRam-14,12,58);
-            HighLoadCpuText.Text=$"CPU: {hGpu}%"; HighLoadGpuText.Text=$"GPU: {hGc}%"; HighLoadRamText.Text=$"RAM: {hRam}%";
+            int nCpu=Clamp(hCpu-20,18,82), nGpu=Clamp(hGpu-22,22,82), nRam=Clamp(hRam-18,18,78);
+            int cCpu=Clamp(nCpu-18,10,62), cGpu=Clamp(nGpu-20,14,62), cRam=Clamp(nRam-14,12,58);
+            HighLoadCpuText.Text=$"CPU: {hCpu}%"; HighLoadGpuText.Text=$"GPU: {hGpu}%"; HighLoadRamText.Text=$"RAM: {hRam}%";
             HighLoadNoteText.Text = score>=80?"Aggressive load — strong FPS headroom expected.":"Heavy load may expose limitations in demanding titles.";
-            NormalLoadCpuText.Text=$"CPU: {nGpu}%"; NormalLoadGpuText.Text=$"GPU: {nGc}%"; NormalLoadRamText.Text=$"RAM: {nRam}%";
+            NormalLoadCpuText.Text=$"CPU: {nCpu}%"; NormalLoadGpuText.Text=$"GPU: {nGpu}%"; NormalLoadRamText.Text=$"RAM: {nRam}%";
             NormalLoadNoteText.Text="Recommended daily gaming profile.";
-            ChillLoadCpuText.Text=$"CPU: {cGpu}%"; ChillLoadGpuText.Text=$"GPU: {cGc}%"; ChillLoadRamText.Text=$"RAM: {cRam}%";
+            ChillLoadCpuText.Text=$"CPU: {cCpu}%"; ChillLoadGpuText.Text=$"GPU: {cGpu}%"; ChillLoadRamText.Text=$"RAM: {cRam}%";
             ChillLoadNoteText.Text="Quieter sessions, cooler thermals.";
         }
  
